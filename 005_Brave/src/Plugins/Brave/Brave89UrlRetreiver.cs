@@ -1,0 +1,58 @@
+using System;
+using Microsoft.Extensions.Logging;
+using ManicTime.Client.Tracker;
+using ManicTime.Client.Tracker.EventTracking.Handlers.DocumentTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.EventTracking.Handlers.DocumentTracking.OSHandlers;
+using ManicTime.Client.Tracker.EventTracking.Handlers.Logger;
+using ManicTime.Client.Tracker.EventTracking.Handlers.TaskManager;
+using ManicTime.Client.Tracker.EventTracking.Handlers.TaskManager.Core;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers;
+using Plugins.Common;
+using UIAComWrapper;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared;
+using Application = ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.ApplicationProcess;
+
+namespace Plugins.Brave
+{
+    [DocumentRetreiver(CallOrder = 3, DocumentCacheOption = DocumentCacheOption.Medium)]
+    public class Brave89UrlRetreiver : IDocumentRetreiver
+    {
+
+        public Brave89UrlRetreiver(ILoggerFactory loggerFactory)
+        {
+            _logger = loggerFactory.CreateLogger<Brave89UrlRetreiver>();
+            _automation = new Brave89Automation(loggerFactory);
+        }
+
+        public DocumentInfo GetDocument(ApplicationInfo application)
+        {
+            if (IsAcceptableProcess(application.ProcessName, application.ProductMajorPart, application.WindowTitle))
+            {
+                try
+                {
+                    return _automation.GetDocumentFromProcess(application.WindowHandle);
+                }
+                catch (Exception ex)
+                {
+                    ApplicationLog.WriteError(ex);
+                }
+            }
+            return null;
+        }
+
+        private static bool IsAcceptableProcess(string executablePath, int? productMajorVersion, string windowTitle)
+        {
+            if (!BraveWindowHelpers.IsBraveProcess(executablePath))
+                return false;
+            if (!(productMajorVersion >= NumericConstants.Get(16)))
+                return false;
+            return productMajorVersion < NumericConstants.Get(17);
+        }
+        private Brave89Automation _automation;
+        private ILogger<Brave89UrlRetreiver> _logger;
+    }
+}
