@@ -144,7 +144,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 			ApplicationLog.WriteError(ex);
 			return null;
 		}
-		if (!match.Success && match.Groups.Count < 2)
+		if (!match.Success || match.Groups.Count < 2)
 		{
 			return null;
 		}

@@ -1,0 +1,45 @@
+using Example;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+// The data folder: the first argument, else the PLUGIN_DATA_DIR setting, else ./data.
+var dataDir = Path.GetFullPath(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("PLUGIN_DATA_DIR") ?? "data");
+using var host = PluginHost.Load(dataDir);
+Console.WriteLine($"loaded {host.Plugins.Count} plug-in classes; data folder {dataDir}");
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    // A command's last word takes the rest of the line (a window title, a JSON text).
+    string[] Words(int count) => line.Split(' ', count, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+    var words = Words(2);
+    if (words.Length == 0)
+        continue;
+    try
+    {
+        switch (words[0])
+        {
+            case "document":
+                words = Words(6);
+                var application = new ApplicationInfo
+                {
+                    ProcessName = words[1],
+                    ProcessId = int.Parse(words[2]),
+                    ProductMajorPart = int.Parse(words[3]),
+                    WindowHandle = nint.Parse(words[4]),
+                    WindowTitle = words.ElementAtOrDefault(5) ?? "",
+                };
+                var (document, retriever) = host.GetDocument(application);
+                Console.WriteLine(document == null
+                    ? "no retriever answered"
+                    : $"{retriever}: group '{document.DocumentGroupName}', name '{document.DocumentName}', type '{document.DocumentType}'");
+                break;
+            default:
+                Console.WriteLine("unknown command: " + line);
+                break;
+        }
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine("error: " + e.Message);
+    }
+}
