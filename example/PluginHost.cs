@@ -2,6 +2,7 @@ using System.Reflection;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -62,6 +63,14 @@ public sealed class PluginHost : IDisposable
         }
         return (null, null);
     }
+
+    /// <summary>Asks every status provider; the answers that are not null.</summary>
+    public IEnumerable<(ApplicationStatus Status, string Provider)> GetStatuses(ActiveProcess process, nint windowHandle) =>
+        Services.GetServices<IApplicationStatusProvider>()
+            .Select(p => (Status: p.GetApplicationStatus(process, windowHandle), Provider: p.GetType().Name))
+            .Where(a => a.Status != null)
+            .Select(a => (a.Status.Value, a.Provider))
+            .ToArray();
 
     private static IEnumerable<Type> PublicClasses(Assembly assembly) =>
         assembly.GetExportedTypes().Where(t => t.IsClass && !t.IsAbstract);

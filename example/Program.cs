@@ -1,4 +1,5 @@
 using Example;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 // The data folder: the first argument, else the PLUGIN_DATA_DIR setting, else ./data.
@@ -32,6 +33,15 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(document == null
                     ? "no retriever answered"
                     : $"{retriever}: group '{document.DocumentGroupName}', name '{document.DocumentName}', type '{document.DocumentType}'");
+                break;
+            case "status":
+                words = Words(5);
+                var process = new ActiveProcess { ProcessName = words[1], ProcessId = int.Parse(words[2]), ProductMajorPart = int.Parse(words[3]) };
+                var statuses = host.GetStatuses(process, nint.Parse(words[4])).ToArray();
+                foreach (var (status, provider) in statuses)
+                    Console.WriteLine($"{provider}: {status}");
+                if (statuses.Length == 0)
+                    Console.WriteLine("no status provider answered");
                 break;
             default:
                 Console.WriteLine("unknown command: " + line);

@@ -23,3 +23,53 @@ namespace Finkit.ManicTime.Shared.Helpers
             values.Any(v => string.Equals(value, v, StringComparison.OrdinalIgnoreCase));
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    /// <summary>A thread-safe cache whose entries expire cacheDuration after they were set.</summary>
+    public class LruCache<TKey, TValue>
+    {
+        private readonly TimeSpan _cacheDuration;
+        private readonly Dictionary<TKey, (TValue Value, DateTime SetUtc)> _entries = new();
+
+        public LruCache(TimeSpan cacheDuration)
+        {
+            _cacheDuration = cacheDuration;
+        }
+
+        public TValue this[TKey key]
+        {
+            set
+            {
+                lock (_entries)
+                    _entries[key] = (value, DateTime.UtcNow);
+            }
+        }
+
+        /// <summary>The value set for key while it is fresh; default for a missing, expired or null key.</summary>
+        public TValue GetValueOrDefault(TKey key)
+        {
+            if (key == null)
+                return default;
+            lock (_entries)
+            {
+                if (!_entries.TryGetValue(key, out var entry))
+                    return default;
+                if (DateTime.UtcNow - entry.SetUtc <= _cacheDuration)
+                    return entry.Value;
+                _entries.Remove(key);
+                return default;
+            }
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class UriParserHelper
+    {
+        /// <summary>The absolute URI the text holds, or null.</summary>
+        public static Uri TryParse(string text) =>
+            Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri : null;
+    }
+}
