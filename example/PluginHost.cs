@@ -1,4 +1,5 @@
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -13,6 +14,7 @@ public sealed class PluginHost : IDisposable
 {
     public IServiceProvider Services { get; }
     public IReadOnlyList<object> Plugins { get; }
+    public GlobalAppSettings Settings => Services.GetRequiredService<GlobalAppSettings>();
 
     private PluginHost(IServiceProvider services, IReadOnlyList<object> plugins)
     {
@@ -28,6 +30,7 @@ public sealed class PluginHost : IDisposable
             .Select(Assembly.LoadFrom)
             .ToArray();
         var services = new ServiceCollection();
+        services.AddSingleton(new GlobalAppSettings(dataDir));
         foreach (var assembly in assemblies)
         {
             var context = new PluginContext

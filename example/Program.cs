@@ -43,6 +43,11 @@ while ((line = Console.ReadLine()) != null)
                 if (statuses.Length == 0)
                     Console.WriteLine("no status provider answered");
                 break;
+            case "setting":
+                words = Words(3);
+                host.Settings.Set(words[1], words[2]);
+                Console.WriteLine($"{words[1]} = {words[2]}");
+                break;
             default:
                 Console.WriteLine("unknown command: " + line);
                 break;

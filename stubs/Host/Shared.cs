@@ -73,3 +73,26 @@ namespace Finkit.ManicTime.Shared
             Uri.TryCreate(text, UriKind.Absolute, out var uri) ? uri : null;
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs the action, trying again a few times while the file is held by another writer.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
