@@ -15,7 +15,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
 
     private readonly Dictionary<string, DocumentInfo> _cache = new Dictionary<string, DocumentInfo>(); 
 
-    private DocumentInfo? GetDocumentInfo()
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo applicationInfo)
     {
         DocumentInfo? documentInfo = null;
         object? application = null;
