@@ -31,6 +31,7 @@ public sealed class PluginHost : IDisposable
             .ToArray();
         var services = new ServiceCollection();
         services.AddSingleton(new GlobalAppSettings(dataDir));
+        services.AddLogging();
         foreach (var assembly in assemblies)
         {
             var context = new PluginContext

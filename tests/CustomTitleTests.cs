@@ -61,9 +61,13 @@ public sealed class CustomTitleTests : IDisposable
         File.WriteAllText(RulesFile, "notepad\t^(.*)\\.txt - Notepad$\n");
 
         Assert.Equal("Report.txt", Ask("notepad", "Report.txt - Notepad").DocumentGroupName);
-        for (var tries = 0; tries < 50 && Ask("notepad", "Report.txt - Notepad", window: 2).DocumentGroupName != "Report"; tries++)
+        var window = 2;
+        while (window < 50 && Ask("notepad", "Report.txt - Notepad", window).DocumentGroupName != "Report")
+        {
+            window++;
             Thread.Sleep(100);
-        Assert.Equal("Report", Ask("notepad", "Report.txt - Notepad", window: 2).DocumentGroupName);
+        }
+        Assert.Equal("Report", Ask("notepad", "Report.txt - Notepad", window).DocumentGroupName);
         Assert.Equal("Notes", Ask("notepad", "Notes.txt - Notepad").DocumentGroupName);
     }
 

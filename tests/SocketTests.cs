@@ -45,15 +45,15 @@ public class SocketTests(SocketHostFixture fixture) : IClassFixture<SocketHostFi
     [Fact]
     public void MessagesGiveEachProcessItsDocumentAndWindowStatus()
     {
-        Send("""{"ProcessId":101,"ProcessName":"firefox","Title":"News","IsPrivate":true,"DocumentType":"WebBrowserPage","Document":"https://news.example.org/today"}""",
+        Send("""{"ProcessId":101,"ProcessName":"vivaldi","Title":"News","IsPrivate":true,"DocumentType":"WebBrowserPage","Document":"https://news.example.org/today"}""",
             """{"ProcessId":202,"ProcessName":"code","IsPrivate":false,"DocumentType":"CodeFile","Document":"file:///home/me/src/main.cs"}""");
 
-        var page = Document("firefox", 101);
+        var page = Document("vivaldi", 101);
         Assert.Equal(("news.example.org", "https://news.example.org/today", "WebBrowserPage", "News"),
             (page.DocumentGroupName, page.DocumentName, page.DocumentType, page.Title));
         var code = Document("code", 202);
         Assert.Equal(("main.cs", "file:///home/me/src/main.cs"), (code.DocumentGroupName, code.DocumentName));
-        Assert.Equal([ApplicationStatus.Private], Statuses("firefox", 101));
+        Assert.Equal([ApplicationStatus.Private], Statuses("vivaldi", 101));
         Assert.Equal([ApplicationStatus.OnClient], Statuses("code", 202));
 
         Assert.Null(fixture.Host.GetDocument(new ApplicationInfo { ProcessName = "notepad", ProcessId = 303 }).Document);

@@ -57,3 +57,14 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
         protected abstract DocumentInfo GetDocumentInfo(ApplicationInfo application);
     }
 }
+
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Resolvers
+{
+    /// <summary>Reads the document of a window through UI Automation.</summary>
+    public interface IAutomationDocumentRetreiver
+    {
+        bool TestRules(nint windowHandle);
+
+        DocumentInfo GetDocumentFromProcess(nint windowHandle);
+    }
+}

@@ -96,3 +96,11 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class ObjectHelperExtensions
+    {
+        public static bool IsAnyOf<T>(this T value, params T[] values) => values.Contains(value);
+    }
+}

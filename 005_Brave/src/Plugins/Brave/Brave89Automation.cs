@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Extensions.Logging;
-using ManicTime.Client.Tracker.EventTracking.Handlers.DocumentTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;

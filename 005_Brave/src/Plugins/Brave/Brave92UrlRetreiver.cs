@@ -1,12 +1,7 @@
 using System;
 using Microsoft.Extensions.Logging;
 using ManicTime.Client.Tracker;
-using ManicTime.Client.Tracker.EventTracking.Handlers.DocumentTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using ManicTime.Client.Tracker.EventTracking.Handlers.DocumentTracking.OSHandlers;
-using ManicTime.Client.Tracker.EventTracking.Handlers.Logger;
-using ManicTime.Client.Tracker.EventTracking.Handlers.TaskManager;
-using ManicTime.Client.Tracker.EventTracking.Handlers.TaskManager.Core;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers;
@@ -14,7 +9,6 @@ using Plugins.Common;
 using UIAComWrapper;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared;
-using Application = ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.ApplicationProcess;
 
 namespace Plugins.Brave
 {

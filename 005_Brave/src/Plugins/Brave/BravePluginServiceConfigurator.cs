@@ -1,0 +1,16 @@
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.Brave;
+
+public class BravePluginServiceConfigurator : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<IApplicationStatusProvider, Brave70ApplicationStatusProvider>();
+        services.AddSingleton<IDocumentRetreiver, Brave89UrlRetreiver>();
+        services.AddSingleton<IDocumentRetreiver, Brave92UrlRetreiver>();
+    }
+}
