@@ -1,4 +1,8 @@
 using Example;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -7,6 +11,7 @@ var dataDir = Path.GetFullPath(args.FirstOrDefault() ?? Environment.GetEnvironme
 using var host = PluginHost.Load(dataDir);
 Console.WriteLine($"loaded {host.Plugins.Count} plug-in classes; data folder {dataDir}");
 
+var timelines = new List<Timeline>();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -48,6 +53,28 @@ while ((line = Console.ReadLine()) != null)
                 host.Settings.Set(words[1], words[2]);
                 Console.WriteLine($"{words[1]} = {words[2]}");
                 break;
+            case "timeline":
+                words = Words(3);
+                timelines.Add(host.CreateTimeline(words[1], words.ElementAtOrDefault(2) ?? "{}"));
+                Console.WriteLine($"timeline {timelines.Count}: {timelines[^1].GetType().Name} '{timelines[^1].DisplayName}'");
+                break;
+            case "activities":
+                words = Words(4);
+                var timeline = timelines[int.Parse(words[1]) - 1];
+                var activities = host.Registry.GetActivityFetcher(timeline)
+                    .Enumerate(timeline, DateOnly.Parse(words[2]).DayNumber, DateOnly.Parse(words[3]).DayNumber, "", DefaultNodeBehavior.Collapsed);
+                PrintActivities(activities);
+                break;
+            case "dayview":
+                words = Words(3);
+                var day = DateOnly.Parse(words[2]).DayNumber;
+                var shift = host.Settings.GetSnapshot().GetDayStartShift();
+                var (result, error) = host.LoadDay(timelines[int.Parse(words[1]) - 1], day.AsStartDateTime(shift), day.AsEndDateTime(shift));
+                if (error != null)
+                    Console.WriteLine("day view error: " + error.Message);
+                else
+                    PrintActivities(result.Activities);
+                break;
             default:
                 Console.WriteLine("unknown command: " + line);
                 break;
@@ -57,4 +84,15 @@ while ((line = Console.ReadLine()) != null)
     {
         Console.WriteLine("error: " + e.Message);
     }
+}
+
+static void PrintActivities(IEnumerable<Activity> activities)
+{
+    var count = 0;
+    foreach (var activity in activities)
+    {
+        Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}  [{activity.Group?.DisplayName}]  {activity.DisplayName}");
+        count++;
+    }
+    Console.WriteLine($"{count} activities");
 }

@@ -1,13 +1,14 @@
-using Oblatix.CyveTor.Client.ActivityTimelines; 
-using Oblatix.CyveTor.Client.Plugins; 
-using Oblatix.CyveTor.Client.Views; 
-using Oblatix.CyveTor.Client.Views.DayView; 
-using Oblatix.CyveTor.Common; 
-using Oblatix.CyveTor.Plugins; 
-using Oblatix.CyveTor.Plugins.Activities; 
-using Oblatix.CyveTor.Plugins.Timelines; 
-using Oblatix.CyveTor.Shared.Plugins; 
-using Oblatix.CyveTor.Shared.Plugins.ServiceProviders.Manager; 
+using Finkit.ManicTime.Client.ActivityTimelines; 
+using Finkit.ManicTime.Client.Plugins; 
+using Finkit.ManicTime.Client.Views; 
+using Finkit.ManicTime.Client.Views.DayView; 
+using Finkit.ManicTime.Common; 
+using Finkit.ManicTime.Plugins; 
+using Finkit.ManicTime.Plugins.Activities; 
+using Finkit.ManicTime.Plugins.Timelines; 
+using Finkit.ManicTime.Shared.Plugins; 
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager; 
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using System; 
 namespace ClientPlugins.Timelines.ExchangeCalendar; 
 [Plugin]

@@ -4,6 +4,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
 	public class ExchangeCalendarTimeline : Timeline
 	{
+		/// <summary>The key the plug-in registers its timeline type and source type under.</summary>
+		public const string SourceType = "ExchangeCalendar/0";
+
 		public int Color
 		{
 			get => GetPropertyValueOrDefault<int>( nameof( Color ) );

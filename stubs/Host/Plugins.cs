@@ -21,9 +21,10 @@ namespace Finkit.ManicTime.Shared.Plugins
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
-    /// <summary>Where a plug-in's assembly lies and where it may keep its own files.</summary>
+    /// <summary>Which plug-in this is (its assembly's name), where its assembly lies and where it may keep its own files.</summary>
     public class PluginContext
     {
+        public string Spec { get; init; }
         public string AssemblyDir { get; init; }
         public string ContentDir { get; init; }
     }

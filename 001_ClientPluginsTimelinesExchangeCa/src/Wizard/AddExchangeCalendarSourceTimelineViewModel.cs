@@ -1,14 +1,14 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 using JetBrains.Annotations;
 using System.Threading;
 using System.Threading.Tasks;
@@ -190,7 +190,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 cancellationTokenSource = new CancellationTokenSource();
 
                 var tokenRefreshResult =
-                    authentication.RefreshTokenSilentlyAsync(isEditAccount: !skipLoadingEditedTimelineSettings, cancellationTokenSource!.Token).ConfigureAwait(false);
+                    authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: !skipLoadingEditedTimelineSettings, cancellationTokenSource!.Token).ConfigureAwait(false);
                 await tokenRefreshResult;
                 await LoadCalendars().ConfigureAwait(false);
                 IsAuthSuccess = true;
@@ -239,7 +239,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             if (State.EditedTimeline != null!)
                 return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
-            return Oblatix.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(170, 95, 95);
+            return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(170, 95, 95);
 
         }
 
@@ -258,7 +258,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 ecTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["ExchangeCalendar_New"] : Title;
                 ecTimeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 60 : int.Parse(UpdateInterval));
-                ecTimeline.ValidUntilUtc = Oblatix.ManicTime.Shared.Helpers.SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+                ecTimeline.ValidUntilUtc = Finkit.ManicTime.Shared.Helpers.SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
                 ecTimeline.Color = GetColor();
                 ecTimeline.Properties.TryRemove("FriendlyAccountName", out _);
                 ecTimeline.Properties.TryRemove("PortalDisplayName", out _);
