@@ -15,5 +15,6 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
 		services.AddSingleton<GoogleCalendarDayViewLoader>();
 		services.AddSingleton<GoogleCalendarImporter>();
 		services.AddSingleton<GoogleCalendarActivityFetcher>();
+		services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
 	}
 }

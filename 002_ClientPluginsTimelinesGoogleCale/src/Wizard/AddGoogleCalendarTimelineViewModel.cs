@@ -3,7 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using ClientPlugins.Timelines.GoogleCalendar.Views.ConfigurationWindow;
+using ManicTime.GoogleCalendar;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
@@ -245,13 +245,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (State.EditedTimeline == null && userCredential == null)
                 return false;
 
-            var timeline = State.EditedTimeline == null ? (GoogleCalendarTimeline)timelineFactory.Create("GOOGLECALENDAR", "googlecalendar.png") : (GoogleCalendarTimeline)State.EditedTimeline;
+            var timeline = State.EditedTimeline == null ? (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "googlecalendar.png") : (GoogleCalendarTimeline)State.EditedTimeline;
 
             if (State.EditedTimeline == null)
             {
                 timeline.SourceAddress = "";
                 timeline.TimelineKey = id;
-                timeline.SourceTypeName = "GOOGLECALENDAR";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
 
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[LocKeys.GoogleCalendar_DownloadGoogleCalendar];
