@@ -9,6 +9,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
 			services.AddSingleton<OutlookCalendarDayViewLoader>();
 			services.AddSingleton<OutlookCalendarActivityFetcher>();
+			services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
 		}
     }
 }

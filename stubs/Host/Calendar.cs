@@ -73,6 +73,16 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static int ToRgb(this string color) => ToArgb(color) & 0xFFFFFF;
     }
 
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked from the name, the same for the same name.</summary>
+        public static int GetRandomColor(string name)
+        {
+            var hash = name.Aggregate(2166136261u, (h, c) => (h ^ c) * 16777619u);
+            return ColorHelper.RgbValuesToColor((byte)(64 + hash % 160), (byte)(64 + (hash >> 8) % 160), (byte)(64 + (hash >> 16) % 160));
+        }
+    }
+
     public static class EnumerableHelper
     {
         public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();

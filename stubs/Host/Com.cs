@@ -10,7 +10,7 @@ namespace Finkit.ManicTime.Common.Win32.COM
         public static object GetActiveObject(string progId)
         {
             if (!OperatingSystem.IsWindows())
-                throw new PlatformNotSupportedException("COM objects can't be reached on this system.");
+                throw new PlatformNotSupportedException($"'{progId}' can't be reached: COM runs only on Windows.");
             Marshal.ThrowExceptionForHR(CLSIDFromProgID(progId, out var clsid));
             GetActiveObject(ref clsid, IntPtr.Zero, out var instance);
             return instance;
