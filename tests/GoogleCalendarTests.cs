@@ -38,7 +38,7 @@ public sealed class GoogleCalendarTests : IDisposable
     }
 
     private static object Event(string summary, string start, string end, bool allDay = false, string location = null) =>
-        new { Id = summary, Summary = summary, Location = location, IsAllDay = allDay, Start = start, End = end };
+        new { Id = summary, Summary = summary, Location = location, IsAllDay = allDay, StartTime = start, EndTime = end };
 
     private static string Show(Activity a) => $"{a.StartTime:dd HH:mm}-{a.EndTime:dd HH:mm} {a.Group.DisplayName} {a.DisplayName}";
 

@@ -1,7 +1,7 @@
 // Stand-in for the Google calendar library and the server it asks. It answers from the calendars file that the
 // setting GOOGLE_CALENDAR_DATA names:
 // { "Calendars": [ { "Id", "Title", "Color": "#RRGGBB", "Events": [ { "Id", "Summary", "Location", "Description",
-//   "IsAllDay", "Start", "End" } ] } ] }   (an all-day event ends at the start of the day after it)
+//   "IsAllDay", "StartTime", "EndTime" } ] } ] }   (an all-day event ends at the start of the day after it)
 // Like the server, it gives only the asked calendars and the events that overlap the asked range, in local time.
 // Signing in needs Google's consent page in a browser: that is a plain stand-in.
 using System.ComponentModel;
@@ -26,11 +26,7 @@ namespace ManicTime.GoogleCalendar
                 Title = c.Title,
                 Color = c.Color == null ? 0 : Convert.ToInt32(c.Color.TrimStart('#'), 16),
                 CalendarEvents = c.Events
-                    .Select(e => new CalendarEvent
-                    {
-                        Id = e.Id, Summary = e.Summary, Location = e.Location, Description = e.Description, IsAllDay = e.IsAllDay,
-                        StartTime = e.Start.ToLocalTime(), EndTime = e.End.ToLocalTime(),
-                    })
+                    .Select(e => { e.StartTime = e.StartTime.ToLocalTime(); e.EndTime = e.EndTime.ToLocalTime(); return e; })
                     .Where(e => e.StartTime.DateTime < to && e.EndTime.DateTime > from)
                     .ToList(),
             }).ToList());
@@ -59,18 +55,7 @@ namespace ManicTime.GoogleCalendar
             public string Id { get; set; }
             public string Title { get; set; }
             public string Color { get; set; }
-            public FileEvent[] Events { get; set; } = [];
-        }
-
-        private class FileEvent
-        {
-            public string Id { get; set; }
-            public string Summary { get; set; }
-            public string Location { get; set; }
-            public string Description { get; set; }
-            public bool IsAllDay { get; set; }
-            public DateTimeOffset Start { get; set; }
-            public DateTimeOffset End { get; set; }
+            public CalendarEvent[] Events { get; set; } = [];
         }
     }
 
