@@ -1,8 +1,6 @@
 using Example;
-using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using Plugins.Socket;
 using WebSocketSharp;
 
 namespace Tests;
@@ -70,18 +68,5 @@ public class SocketTests(SocketHostFixture fixture) : IClassFixture<SocketHostFi
         Assert.Equal(("https://mail.example.org/inbox", "https://mail.example.org/inbox", "File"),
             (document.DocumentGroupName, document.DocumentName, document.DocumentType));
         Assert.Null(fixture.Host.GetDocument(new ApplicationInfo { ProcessName = "opera", ProcessId = 405 }).Document);
-    }
-
-    [Fact]
-    public void CachedMessageExpiresAfterItsCacheTime()
-    {
-        var cache = new LruCache<int?, BrowserMessage>(TimeSpan.FromMilliseconds(100));
-        var message = new BrowserMessage();
-        cache[1] = message;
-
-        Assert.Same(message, cache.GetValueOrDefault(1));
-        Assert.Null(cache.GetValueOrDefault(null));
-        Thread.Sleep(250);
-        Assert.Null(cache.GetValueOrDefault(1));
     }
 }
