@@ -21,6 +21,7 @@ public sealed class PluginHost : IDisposable
     public IServiceProvider Services { get; }
     public IReadOnlyList<object> Plugins { get; }
     public GlobalAppSettings Settings => Services.GetRequiredService<GlobalAppSettings>();
+    public TimelineRegistry Registry => Services.GetRequiredService<TimelineRegistry>();
 
     private PluginHost(IServiceProvider services, IReadOnlyList<object> plugins)
     {
@@ -82,8 +83,6 @@ public sealed class PluginHost : IDisposable
     }
 
     private static Func<T> Factory<T>(IServiceProvider provider) => () => provider.GetRequiredService<T>();
-
-    public TimelineRegistry Registry => Services.GetRequiredService<TimelineRegistry>();
 
     /// <summary>A new timeline from the factory registered under the key, its typed properties set from the JSON (others go to Properties).</summary>
     public Timeline CreateTimeline(string key, string json)
