@@ -121,7 +121,7 @@ public sealed class ExchangeCalendarTests : IDisposable
     public void LegacyTimelineWithUserNameAndPasswordReadsTheMailboxOverEwsAndFailsOnAnUnsuccessfulResponse()
     {
         Assert.Equal(["10 13:00-10 14:00 Office 365 Budget review [Room 2]"],
-            Activities("""{"Username":"me@example.org","Password":"secret"}""", "2026-03-10", "2026-03-10"));
+            Activities("""{"Username":"me@example.org","Password":"secret"}""", "2026-03-09", "2026-03-11"));
 
         var error = Assert.ThrowsAny<Exception>(() => Activities("""{"Username":"me@example.org","Password":"wrong"}""", "2026-03-10", "2026-03-10"));
         Assert.Contains("ErrorAccessDenied", error.Message);

@@ -95,6 +95,10 @@ public static class ExchangeCalendarImporter
 			{
 				continue;
 			}
+			if (!((ItemType)calendarItemType).IsAllDayEvent && (((DateTime)calendarItemType.End).ToLocalTime() <= from || ((DateTime)calendarItemType.Start).ToLocalTime() >= to))
+			{
+				continue;
+			}
 			Activity activity = getNewActivity();
 			((TimelineEntity)activity).SourceId = ((ItemType)calendarItemType).ItemId.Id;
 			activity.DisplayName = ((ItemType)calendarItemType).Subject + ((!string.IsNullOrEmpty(calendarItemType.Location)) ? (" [" + calendarItemType.Location + "]") : "") + ((((ItemType)calendarItemType).Categories != null && ((ItemType)calendarItemType).Categories.Length != 0) ? (" {" + string.Join<string>(", ", ((ItemType)calendarItemType).Categories) + "}") : "");
