@@ -103,6 +103,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				else
 				{
 					ApplicationLog.WriteError( ex );
+					throw;
 				}
 			}
 		}

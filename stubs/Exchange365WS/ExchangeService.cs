@@ -40,6 +40,15 @@ public class ExchangeServicePortTypeClient
         });
     }
 
+    /// <summary>Closing (or aborting) the proxy's channel: the stand-in opens none, so there is nothing to release.</summary>
+    public void Close()
+    {
+    }
+
+    public void Abort()
+    {
+    }
+
     private static FindItemResponse Respond(ResponseMessageType message) =>
         new() { FindItemResponse1 = new FindItemResponseType { ResponseMessages = new ArrayOfResponseMessagesType { Items = [message] } } };
 

@@ -34,7 +34,17 @@ public class ExchangeCalendarService
         calendarView.MaxEntriesReturned = 512;
         calendarView.MaxEntriesReturnedSpecified = true;
 
-        return ReadCalendarItems(service, calendarView);
+        try
+        {
+            var items = ReadCalendarItems(service, calendarView);
+            service.Close();
+            return items;
+        }
+        catch
+        {
+            service.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<CalendarItemType> ReadCalendarItems(

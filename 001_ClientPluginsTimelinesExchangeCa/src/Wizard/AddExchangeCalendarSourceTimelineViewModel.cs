@@ -305,10 +305,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (cancellationTokenSource != null!)
+            var source = cancellationTokenSource;
+            if (source != null!)
             {
-                cancellationTokenSource!.Cancel();
-                cancellationTokenSource!.Dispose();
+                source.Cancel();
+                source.Dispose();
 
                 var buttons = MessageButtons.Cancel;
                 OnCloseRequested(buttons);
@@ -327,7 +328,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private bool CanMoveToNextPageInternalInvokation()
         {
             if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var _))
-                UpdateInterval = "ExchangeCalendar_InvalidUpdateInterval";
+            {
+                ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["ExchangeCalendar_InvalidUpdateInterval"],
+                    Translation.Current["Dialog_Information"],
+                    MessageButtons.Ok);
+                return false;
+            }
 
             if (TryCreateAndAddTimeline())
                 return true;
