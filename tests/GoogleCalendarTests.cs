@@ -58,6 +58,7 @@ public sealed class GoogleCalendarTests : IDisposable
         Assert.Equal(expected, activities.Select(Show));
         Assert.Null(error);
         Assert.Equal(expected.OrderBy(a => a), loaded.Activities.Select(Show).OrderBy(a => a));
+        Assert.Contains("10 09:00-10 09:30 Work Standup (Room 1)", _host.LoadDay(timeline, new DateTime(2026, 3, 10), new DateTime(2026, 3, 11)).Result.Activities.Select(Show));
         Assert.Equal([(0x3366CC, "work"), (0x33AA55, "family")], activities.Select(a => (a.Group.Color, a.Group.SourceId)).Distinct());
         Assert.Equal("work_Standup", activities[2].SourceId);
     }

@@ -21,18 +21,18 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
 			 .SelectMany(a =>
 			 {
 				 Group group = createGroup();
-				 group.DisplayKey = group.DisplayName;
 				 group.Color = a.Color;
 				 DayStartShift dayStartShift = appSettings.GetSnapshot().GetDayStartShift();
 				 group.SourceId = a.Id;
 				 group.DisplayName = a.Title;
+				 group.DisplayKey = group.DisplayName;
 
 				 return a.CalendarEvents
 					 .Where(a =>
 					 {
 						 if (a.IsAllDay == false &&
-							 (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) > from.AsStartDate(dayStartShift) ||
-							 DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) < to.AsStartDate(dayStartShift)))
+							 (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) > to.AsStartDate(dayStartShift) ||
+							 DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) < from.AsStartDate(dayStartShift)))
 						 {
 							 return false;
 						 }

@@ -142,7 +142,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[LocKeys.GoogleCalendar_TimelineDisplayName] : State.EditedTimeline.DisplayName;
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -150,6 +157,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void AuthorizeAsync()
         {
+            Error = null;
             try
             {
                 IsRefreshing = true;
@@ -257,7 +265,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[LocKeys.GoogleCalendar_DownloadGoogleCalendar];
             timeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
-            var selectedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+            var selectedCalendars = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(c => c.IsChecked).ToArray();
             if (!selectedCalendars.Any())
             {
                 Error = new ArgumentException(Translation.Current[LocKeys.ERROR_NothingSelected]);
