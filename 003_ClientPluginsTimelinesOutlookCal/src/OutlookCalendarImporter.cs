@@ -65,7 +65,7 @@ public static class OutlookCalendarImporter
                 foreach (var categoryObject in categoryObjects)
                 {
                     var group = getNewGroup();
-                    group.DisplayName = categoryObject.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, categoryObject,  []).ToString();
+                    group.DisplayName = categoryObject.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, categoryObject,  []).ToString();
                     group.DisplayKey = group.DisplayName;
                     group.Color = OutlookGroups.MapOutlookColorToColor((int)(categoryObject.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, categoryObject,  [])));
                     group.SourceId = group.DisplayName;
@@ -215,6 +215,7 @@ public static class OutlookCalendarImporter
                     }
                 }
 
+                Marshal.ReleaseComObject(filteredItems);
                 Marshal.ReleaseComObject(items);
                 Marshal.ReleaseComObject(folder);
             }
