@@ -19,12 +19,13 @@ public class MsProjectRetriever : DocumentRetreiverBase
     {
         DocumentInfo? documentInfo = null;
         object? application = null;
+        object? activeProject = null;
 
         try
         {
             application = MarshalEx.GetActiveObject("杩楪杩捲楪楪楪捲捲楪楪");
             
-            object activeProject = application.ReflectionGetProperty("杩楪楪楪捲楪楪捲楪捲");
+            activeProject = application.ReflectionGetProperty("杩楪楪楪捲楪楪捲楪捲");
             var activePath = (string?)activeProject.ReflectionGetProperty("杩捲楪楪杩楪捲楪");
 
             if (string.IsNullOrEmpty(activePath))
@@ -40,6 +41,8 @@ public class MsProjectRetriever : DocumentRetreiverBase
         }
         finally
         {
+            if (activeProject != null)
+                Marshal.ReleaseComObject(activeProject);
             if (application != null) 
                 Marshal.ReleaseComObject(application);
         }
