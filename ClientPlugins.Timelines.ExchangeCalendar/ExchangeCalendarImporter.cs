@@ -18,7 +18,7 @@ public static class ExchangeCalendarImporter
 {
 	public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
 	{
-		if (!((ConcurrentDictionary<string, object>)(object)timeline.Properties).TryGetValue("Password", out var value) || !((ConcurrentDictionary<string, object>)(object)timeline.Properties).TryGetValue("Username", out var value2))
+		if (!timeline.Properties.TryGetValue("Password", out var password) || !timeline.Properties.TryGetValue("Username", out var username))
 		{
 			if (timeline.AccessToken == null)
 			{
@@ -27,26 +27,22 @@ public static class ExchangeCalendarImporter
 
 			CalendarWithItems[] result = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1.0), to.AddDays(1.0), timeline).ToArrayAsync().Result;
 			Office365TimeZone timeZoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
-			return GetActivitiesWithExchangeApi2(getNewActivity, getNewGroup, result, from, to, dayStartShift, timeZoneSetting, ((IEnumerable<string>)timeline.SelectedCalendars).IsNullOrEmpty());
+			return GetActivitiesWithOffice365Api(getNewActivity, getNewGroup, result, from, to, dayStartShift, timeZoneSetting, timeline.SelectedCalendars.IsNullOrEmpty());
 		}
 
-		IEnumerable<CalendarItemType> calendarItems = ExchangeCalendarService.GetCalendarItems((string)value2, decryptPassword((string)value), from.AddDays(-1.0), to.AddDays(1.0));
+		IEnumerable<CalendarItemType> calendarItems = ExchangeCalendarService.GetCalendarItems((string)username, decryptPassword((string)password), from.AddDays(-1.0), to.AddDays(1.0));
 		return GetActivitiesWithExchangeApi(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 
     }
 
-	private static Activity[] GetActivitiesWithExchangeApi2(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] items, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timeZone, bool filterOutCalendarId)
+	private static Activity[] GetActivitiesWithOffice365Api(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] items, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timeZone, bool filterOutCalendarId)
 	{
-		var calendarItems = items;
 		var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
 		var list = new List<Activity>();
-		CalendarWithItems[] array = calendarItems;
-		for (int i = 0; i < calendarItems.Length; i++)
+		foreach (CalendarWithItems calendarWithItem in items)
 		{
-			CalendarWithItems calendarWithItem = array[i];
-			Group group = ((!filterOutCalendarId) ? NewGroup2(getNewGroup(), calendarWithItem.Calendar.Name, calendarWithItem.Calendar.Color) : NewGroup(getNewGroup()));
-			CalendarItem[] items2 = calendarWithItem.Items;
-			foreach (CalendarItem calendarItem in items2)
+			Group group = ((!filterOutCalendarId) ? NewCalendarGroup(getNewGroup(), calendarWithItem.Calendar.Name, calendarWithItem.Calendar.Color) : NewGroup(getNewGroup()));
+			foreach (CalendarItem calendarItem in calendarWithItem.Items)
 			{
 				if (calendarItem.IsAllDay && dayStartShift.GetShiftedTime(from) != calendarItem.Start.DateTime)
 				{
@@ -58,8 +54,8 @@ public static class ExchangeCalendarImporter
 					continue;
 				}
 				Activity activity = getNewActivity();
-				((TimelineEntity)activity).SourceId = calendarItem.Id;
-				activity.DisplayName = calendarItem.Subject + ((!string.IsNullOrEmpty(calendarItem.Location?.DisplayName)) ? (" [" + calendarItem.Location.DisplayName + "]") : "") + ((calendarItem.Categories != null && calendarItem.Categories.Count > 0) ? (" {" + string.Join(", ", (List<string>)calendarItem.Categories) + "}") : "");
+				activity.SourceId = calendarItem.Id;
+				activity.DisplayName = calendarItem.Subject + ((!string.IsNullOrEmpty(calendarItem.Location?.DisplayName)) ? (" [" + calendarItem.Location.DisplayName + "]") : "") + ((calendarItem.Categories != null && calendarItem.Categories.Count > 0) ? (" {" + string.Join(", ", calendarItem.Categories) + "}") : "");
 				activity.Group = group;
 				if (calendarItem.IsAllDay)
 				{
@@ -87,23 +83,23 @@ public static class ExchangeCalendarImporter
 		group.DisplayName = "Office 365";
 		group.DisplayKey = group.DisplayName;
 		group.Color = ColorHelper.RgbValuesToColor(128, 114, 219);
-		((TimelineEntity)group).SourceId = group.DisplayName;
+		group.SourceId = group.DisplayName;
 		List<Activity> list = new List<Activity>();
 		foreach (CalendarItemType calendarItemType in calendarItems)
 		{
-			if (((ItemType)calendarItemType).IsAllDayEvent && dayStartShift.GetShiftedTime(from) != ((DateTime)calendarItemType.Start).ToLocalTime())
+			if (calendarItemType.IsAllDayEvent && dayStartShift.GetShiftedTime(from) != calendarItemType.Start.ToLocalTime())
 			{
 				continue;
 			}
-			if (!((ItemType)calendarItemType).IsAllDayEvent && (((DateTime)calendarItemType.End).ToLocalTime() <= from || ((DateTime)calendarItemType.Start).ToLocalTime() >= to))
+			if (!calendarItemType.IsAllDayEvent && (calendarItemType.End.ToLocalTime() <= from || calendarItemType.Start.ToLocalTime() >= to))
 			{
 				continue;
 			}
 			Activity activity = getNewActivity();
-			((TimelineEntity)activity).SourceId = ((ItemType)calendarItemType).ItemId.Id;
-			activity.DisplayName = ((ItemType)calendarItemType).Subject + ((!string.IsNullOrEmpty(calendarItemType.Location)) ? (" [" + calendarItemType.Location + "]") : "") + ((((ItemType)calendarItemType).Categories != null && ((ItemType)calendarItemType).Categories.Length != 0) ? (" {" + string.Join<string>(", ", ((ItemType)calendarItemType).Categories) + "}") : "");
+			activity.SourceId = calendarItemType.ItemId.Id;
+			activity.DisplayName = calendarItemType.Subject + ((!string.IsNullOrEmpty(calendarItemType.Location)) ? (" [" + calendarItemType.Location + "]") : "") + ((calendarItemType.Categories != null && calendarItemType.Categories.Length != 0) ? (" {" + string.Join(", ", calendarItemType.Categories) + "}") : "");
 			activity.Group = group;
-			if (((ItemType)calendarItemType).IsAllDayEvent)
+			if (calendarItemType.IsAllDayEvent)
 			{
 				activity.StartTime = from;
 				activity.EndTime = to;
@@ -111,10 +107,10 @@ public static class ExchangeCalendarImporter
 			}
 			else
 			{
-				activity.StartTime = ((from > ((DateTime)calendarItemType.Start).ToLocalTime()) ? from : ((DateTime)calendarItemType.Start).ToLocalTime());
-				activity.EndTime = ((to < ((DateTime)calendarItemType.End).ToLocalTime()) ? to : ((DateTime)calendarItemType.End).ToLocalTime());
+				activity.StartTime = ((from > calendarItemType.Start.ToLocalTime()) ? from : calendarItemType.Start.ToLocalTime());
+				activity.EndTime = ((to < calendarItemType.End.ToLocalTime()) ? to : calendarItemType.End.ToLocalTime());
 			}
-			string subject = ((ItemType)calendarItemType).Subject;
+			string subject = calendarItemType.Subject;
 			activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, subject);
 			activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, subject);
 			list.Add(activity);
@@ -127,16 +123,16 @@ public static class ExchangeCalendarImporter
 		group.DisplayName = "Office 365 Calendar";
 		group.DisplayKey = group.DisplayName;
 		group.Color = ColorHelper.RgbValuesToColor(128, 114, 219);
-		((TimelineEntity)group).SourceId = "Office 365 Calendar";
+		group.SourceId = "Office 365 Calendar";
 		return group;
 	}
 
-	private static Group NewGroup2(this Group group, string name, string? color)
+	private static Group NewCalendarGroup(this Group group, string name, string? color)
 	{
 		group.DisplayName = name;
 		group.DisplayKey = group.DisplayName;
 		group.Color = ((color != null) ? color.ToRgb() : ColorHelper.RgbValuesToColor(128, 114, 219));
-		((TimelineEntity)group).SourceId = name;
+		group.SourceId = name;
 		return group;
 	}
 }

@@ -22,10 +22,10 @@ public class ExchangeCalendarPlugin
 		timelineTypeRegistry.RegisterTimelineFactory("ExchangeCalendar/0", () => new ExchangeCalendarTimeline(timelineType, "CyveTor/ExchangeCalendar", "Office 365", (Timeline t) => t.TimelineType.GetDefaultDisplayName()));
 		timelineTypeRegistry.RegisterTimeline(timelineType);
 		timelineTypeRegistry.RegisterTimelineEntityFactory("ExchangeCalendar/0", () => new SingleGroupActivity());
-		sourceTypeRegistry.RegisterSourceType(new SourceType("ExchangeCalendar/0", () => translator.GetTranslation((string?)"CyveTor.Plugin.ExchangeCalendar.AddFormTitle"), (SourceTypeWizardIndex)1).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path((ResourcePath?)"resource://ClientPlugins.Timelines.ExchangeCalendar/Resources/Office365-Timeline.png")
-			.WithGetDescription(() => translator.GetTranslation((string?)"CyveTor.Plugin.ExchangeCalendar.ADescription")));
-		sourceTypeRegistry.RegisterActivityFetcher("ExchangeCalendar/0", (IActivityFetcher)(object)exchangeCalendarActivityFetcher);
-		sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ExchangeCalendar/0", (Func<WizardModel<TimelineEditorWizardState>>?)createAddExchangeCalendarSourceTimelineViewModel);
-		sourceTypeRegistry.RegisterDayViewLoader("ExchangeCalendar/0", (IDayViewLoader)(object)loader);
+		sourceTypeRegistry.RegisterSourceType(new SourceType("ExchangeCalendar/0", () => translator.GetTranslation("CyveTor.Plugin.ExchangeCalendar.AddFormTitle"), SourceTypeWizardIndex.Online).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path((ResourcePath?)"resource://ClientPlugins.Timelines.ExchangeCalendar/Resources/Office365-Timeline.png")
+			.WithGetDescription(() => translator.GetTranslation("CyveTor.Plugin.ExchangeCalendar.ADescription")));
+		sourceTypeRegistry.RegisterActivityFetcher("ExchangeCalendar/0", exchangeCalendarActivityFetcher);
+		sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ExchangeCalendar/0", createAddExchangeCalendarSourceTimelineViewModel);
+		sourceTypeRegistry.RegisterDayViewLoader("ExchangeCalendar/0", loader);
 	}
 }

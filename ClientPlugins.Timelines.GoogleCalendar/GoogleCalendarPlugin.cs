@@ -19,7 +19,7 @@ public class GoogleCalendarPlugin
 		TimelineType timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(GoogleCalendarName)).WithAllowMultipleInstances(true);
 		timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, "Google Calendar", (Timeline t) => t.TimelineType.GetDefaultDisplayName()));
 		timelineTypeRegistry.RegisterTimeline(timelineType);
-		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(GoogleCalendarName), (SourceTypeWizardIndex)1).WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+		sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(GoogleCalendarName), SourceTypeWizardIndex.Online).WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
 		sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
 		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
 		sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);

@@ -30,7 +30,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private string title;
         private bool connectionStatusVisible;
         private bool isAuthSuccess;
-        private Exception isConnectionTestError;
+        private Exception error;
         private bool isNoCalendarsSelectedMessageVisible;
         private string connectionErrorHelpTopic;
         private bool calendarListVisible;
@@ -83,12 +83,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         }
         public Exception Error
         {
-            get => isConnectionTestError;
+            get => error;
             set
             {
                 if (Error == value)
                     return;
-                isConnectionTestError = value;
+                error = value;
                 OnPropertyChanged(nameof(Error));
             }
         }
@@ -153,7 +153,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             base.OnViewLoaded(isReloaded);
 
-            if (State.EditedTimeline != null!)
+            if (State.EditedTimeline != null)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["ExchangeCalendar_New"] : State.EditedTimeline.DisplayName!;
                 var timelineOptions = ((ExchangeCalendarTimeline)State.EditedTimeline);
@@ -189,9 +189,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 OnIsRefreshingChanged(true);
                 cancellationTokenSource = new CancellationTokenSource();
 
-                var tokenRefreshResult =
-                    authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: !skipLoadingEditedTimelineSettings, cancellationTokenSource!.Token).ConfigureAwait(false);
-                await tokenRefreshResult;
+                await authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: !skipLoadingEditedTimelineSettings, cancellationTokenSource.Token).ConfigureAwait(false);
                 await LoadCalendars().ConfigureAwait(false);
                 IsAuthSuccess = true;
             }
@@ -221,8 +219,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private async Task LoadCalendars()
         {
             var editedEcTimeline = (ExchangeCalendarTimeline)State.EditedTimeline!;
-            var resultValue = await office365CalenderService.GetCalendarViewModelItems();
-            CalendarList = resultValue;
+            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
 
             if (editedEcTimeline != null && editedEcTimeline.SelectedCalendars != null)
                 EnumerableHelper.Each(CalendarList,
@@ -237,9 +234,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private int GetColor()
         {
-            if (State.EditedTimeline != null!)
+            if (State.EditedTimeline != null)
                 return ((ExchangeCalendarTimeline)State.EditedTimeline).Color;
-            return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(170, 95, 95);
+            return ColorHelper.RgbValuesToColor(170, 95, 95);
 
         }
 
@@ -248,7 +245,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             try
             {
                 ExchangeCalendarTimeline ecTimeline;
-                if (State.EditedTimeline == null!)
+                if (State.EditedTimeline == null)
                 {
                     ecTimeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarTimeline.SourceType, ExchangeCalendarTimeline.SourceType);
                     ecTimeline.SourceTypeName = ExchangeCalendarTimeline.SourceType;
@@ -258,7 +255,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
                 ecTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["ExchangeCalendar_New"] : Title;
                 ecTimeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 60 : int.Parse(UpdateInterval));
-                ecTimeline.ValidUntilUtc = Finkit.ManicTime.Shared.Helpers.SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+                ecTimeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
                 ecTimeline.Color = GetColor();
                 ecTimeline.Properties.TryRemove("FriendlyAccountName", out _);
                 ecTimeline.Properties.TryRemove("PortalDisplayName", out _);
@@ -284,7 +281,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 NoCalendarsSelectedMessageVisible = false;
                 ecTimeline.SelectedCalendars = selectedCalendars.Select(a => a.Id).ToArray();
 
-                if (State.EditedTimeline == null!)
+                if (State.EditedTimeline == null)
                     State.AddTimeline(ecTimeline);
                 else
                     State.UpdateTimeline(ecTimeline);
@@ -299,27 +296,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             }
         }
 
-        public override WizardModel<TimelineEditorWizardState> GetNextPage() => null!;
+        public override WizardModel<TimelineEditorWizardState> GetNextPage() => null;
 
         public override bool IsLastPage => true;
 
         protected override void OnCancel()
         {
             var source = cancellationTokenSource;
-            if (source != null!)
+            if (source != null)
             {
                 source.Cancel();
                 source.Dispose();
 
-                var buttons = MessageButtons.Cancel;
-                OnCloseRequested(buttons);
+                OnCloseRequested(MessageButtons.Cancel);
             }
         }
 
         private bool TestConnectionCommandCouldExecute()
         {
-            var result = TestConnectionCommand.CanExecute = true;
-            return result;
+            return TestConnectionCommand.CanExecute = true;
         }
         private bool CanMoveToNextPageInternal()
         {
