@@ -17,7 +17,7 @@ public class BluebeamRevuPluginServiceConfigurator : IServiceConfigurator
 {
     public void ConfigureServices(IServiceCollection services)
     {
-        ServiceCollectionServiceExtensions.AddSingleton<IDocumentRetreiver, BluebeamRevuRetriever>(services);
+        services.AddSingleton<IDocumentRetreiver, BluebeamRevuRetriever>();
     }
 }
 
@@ -46,17 +46,17 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 		}
 		try
 		{
-			string text = TryExtractWindowTitle(application.WindowTitle);
-			if (text == null)
+			string sessionName = TryExtractWindowTitle(application.WindowTitle);
+			if (sessionName == null)
 			{
 				return null;
 			}
 			CacheSessions(application.ProductMajorPart.Value);
 			IReadOnlyDictionary<string, CachedDocument> dictionary = _sessionsByFileNameCache.GetValueOrDefault(application.ProductMajorPart.Value);
-			CachedDocument bluebeamSession = ((dictionary != null) ? dictionary.GetValueOrDefault(text.TrimEnd('*')) : null);
+			CachedDocument bluebeamSession = ((dictionary != null) ? dictionary.GetValueOrDefault(sessionName.TrimEnd('*')) : null);
 			if (bluebeamSession == null)
 			{
-				ApplicationLog.WriteInfo("Session with name '" + text + "' not found", Array.Empty<object>());
+				ApplicationLog.WriteInfo("Session with name '" + sessionName + "' not found");
 				return null;
 			}
 			return CreateInfo(bluebeamSession);
@@ -84,7 +84,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 		{
 			if (!_sessionsByFileNameCache.ContainsKey(majorVersion))
 			{
-				ApplicationLog.WriteError("File " + fileInfo.FullName + " with recent sessions not found, no recent sessions will be recorded.", Array.Empty<object>());
+				ApplicationLog.WriteError("File " + fileInfo.FullName + " with recent sessions not found, no recent sessions will be recorded.");
 				_sessionsByFileNameCache.Add(majorVersion, ReadOnlyDictionary<string, CachedDocument>.Empty);
 			}
 		}
@@ -111,7 +111,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 		}
 		catch (Exception ex)
 		{
-			ApplicationLog.WriteError("Error reading recent sessions file '" + sessionsFile.FullName + "'", new object[1] { ex });
+			ApplicationLog.WriteError("Error reading recent sessions file '" + sessionsFile.FullName + "'", ex);
 			return new CachedDocument[0];
 		}
 	}

@@ -19,12 +19,12 @@ internal static class DocumentReader
 
 	private static CachedDocument ReadDocument(BinaryReader reader)
 	{
-		string text = reader.ReadString();
+		string directoryPath = reader.ReadString();
 		string fileName = reader.ReadString();
 		DateTime lastWriteTimeUtc = new DateTime(reader.ReadInt64());
 		int number = reader.ReadInt32();
 		string subject = reader.ReadString();
 		string comments = reader.ReadString().Trim();
-		return new CachedDocument(text, fileName, lastWriteTimeUtc, number, subject, comments);
+		return new CachedDocument(directoryPath, fileName, lastWriteTimeUtc, number, subject, comments);
 	}
 }
