@@ -9,7 +9,6 @@ using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.Office365Calendar; 
 using ManicTime.Office365Calendar.Models; 
 using System; 
-using System.Collections.Concurrent; 
 using System.Collections.Generic; 
 using System.Linq; 
 namespace ClientPlugins.Timelines.ExchangeCalendar; 

@@ -11,8 +11,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar {
 
         public string[] CalendarsToShow {
             get {
-                var calendarsToShow = GetPropertyValueOrDefault<string[]>("CalendarsToShow");
-                return calendarsToShow;
+                return GetPropertyValueOrDefault<string[]>("CalendarsToShow");
             }
             set { Properties["CalendarsToShow"] = value; }
         }

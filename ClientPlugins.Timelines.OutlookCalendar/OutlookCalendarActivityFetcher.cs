@@ -21,7 +21,7 @@ public class OutlookCalendarActivityFetcher(
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
         DefaultNodeBehavior defaultNodeBehavior)
     {
-        var casted = (OutlookCalendarTimeline)timeline;
+        var outlookCalendarTimeline = (OutlookCalendarTimeline)timeline;
 
         var dayStartShift = (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift();
         for (var date = endDate; date >= startDate; date--)
@@ -29,10 +29,10 @@ public class OutlookCalendarActivityFetcher(
             var startTime = WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift);
             var endTime = WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift);
 
-            var activities = OutlookCalendarImporter.GetEvents(casted.OutlookCalendars,
-                casted.UseCategories, 
-                () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(casted),
-                () => _timelineEntityFactory.Create<Activity>(casted),
+            var activities = OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars,
+                outlookCalendarTimeline.UseCategories, 
+                () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(outlookCalendarTimeline),
+                () => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
                 startTime, endTime, dayStartShift);
 
             foreach (var activity in activities.OrderByDescending(a => a.EndTime))

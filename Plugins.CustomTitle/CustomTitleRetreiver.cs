@@ -78,7 +78,7 @@ namespace Plugins.CustomTitle
         {
             get
             {
-                return _rules ?? (_rules = _rules = ReadRules(LocalRulesFilePath).Union(ReadRules(CommonRulesFilePath)).ToArray());
+                return _rules ?? (_rules = ReadRules(LocalRulesFilePath).Union(ReadRules(CommonRulesFilePath)).ToArray());
             }
         }
 

@@ -8,7 +8,7 @@ namespace Plugins.Socket;
 
 public class DocumentExtension : WebSocketBehavior
 {
-    public DocumentExtension(): base()
+    public DocumentExtension()
     {
         IgnoreExtensions = true;
     }
