@@ -1,7 +1,4 @@
 using Finkit.ManicTime.Client.ActivityTimelines; 
-using Finkit.ManicTime.Client.Plugins; 
-using Finkit.ManicTime.Client.Views; 
-using Finkit.ManicTime.Client.Views.DayView; 
 using Finkit.ManicTime.Common; 
 using Finkit.ManicTime.Plugins; 
 using Finkit.ManicTime.Plugins.Activities; 
